@@ -319,7 +319,7 @@ internal sealed class AudioStreamer : IDisposable
     /// Monotonic Stopwatch time in nanoseconds, the clock used for packet timestamps and sync
     /// replies.
     /// </summary>
-    private static long NowNs() => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * (1e9 / System.Diagnostics.Stopwatch.Frequency));
+    internal static long NowNs() => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * (1e9 / System.Diagnostics.Stopwatch.Frequency));
     private static long FramesToNs(int frames) => (long)(frames * (1_000_000_000.0 / SampleRate));
     private static float Peak16(ReadOnlySpan<byte> pcm)
     {

@@ -76,10 +76,17 @@ public sealed class MainForm : Form
         // Sizing waits until the window is shown on a screen, and a second scan and reconcile run
         // then.
         Shown += async (_, _) => { FitWindowToDisplay(); _discovery.ScanNow(); await ReconcileAsync(); };
-        // Posted through the message queue so the refit runs after the current DPI message
-        // finishes.
-        DpiChanged += (_, _) => BeginInvoke(new Action(FitWindowToDisplay));
+        // Mono's Windows Forms has no DpiChanged event, so the refit is hooked only where the
+        // runtime has it.
+        if (Type.GetType("Mono.Runtime") is null) HookDpiChanged();
     }
+
+    /// <summary>
+    /// Kept out of line so that Mono never compiles a reference to the event it lacks. The refit
+    /// is posted through the message queue so it runs after the current DPI message finishes.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HookDpiChanged() => DpiChanged += (_, _) => BeginInvoke(new Action(FitWindowToDisplay));
 
     private void FitWindowToDisplay()
     {
@@ -110,7 +117,7 @@ public sealed class MainForm : Form
             ColumnCount = 1,
             RowCount = 3
         };
-        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 92F));
+        root.RowStyles.Add(new RowStyle(SizeType.Absolute, 100F));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 82F));
 
@@ -199,7 +206,7 @@ public sealed class MainForm : Form
         grid.Controls.Add(_counter, 0, 6);
         grid.Controls.Add(NewLabel("PCM 48 kHz  •  16-bit  •  estéreo  •  blocos de 5 ms", 8.5f, StudioPalette.Muted), 0, 7);
         var note = NewLabel("O mesmo áudio é distribuído para todas as sessões conectadas. Cada sessão mantém seu token e sua sincronização.", 8.5f, StudioPalette.Muted);
-        note.Dock = DockStyle.Bottom;
+        note.Dock = DockStyle.Bottom; note.Height = 48;
         grid.Controls.Add(note, 0, 8);
         card.Controls.Add(grid);
         return card;
@@ -959,7 +966,8 @@ public sealed class MainForm : Form
         ForeColor = color,
         BackColor = Color.Transparent,
         Font = new Font("Segoe UI", size, style),
-        AutoEllipsis = true
+        AutoEllipsis = true,
+        Anchor = AnchorStyles.Left | AnchorStyles.Right
     };
 
     protected override void Dispose(bool disposing)
