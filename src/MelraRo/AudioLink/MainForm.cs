@@ -475,9 +475,9 @@ public sealed class MainForm : Form
         if (_clients.TryGetValue(device.InstanceKey, out var existing))
         {
             existing.Device = device;
-            // Rediscovery resets the label to "Detectado" only for idle states, so "Conectando…"
-            // and live sessions keep their status.
-            if (existing.Link is null && !existing.Connecting) existing.Status = "Detectado";
+            // Rediscovery resets the label to "Detectado" only for idle states, so "Conectando…",
+            // "Ocupado" and live sessions keep their status.
+            if (existing.Link is null && !existing.Connecting && !existing.BlockedByOtherPc) existing.Status = "Detectado";
             return existing;
         }
 
