@@ -32,6 +32,8 @@ public sealed class Receiver : IDisposable
         _discovery.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
         _audio = new UdpClient(audioPort);
         _control = new TcpListener(IPAddress.Any, controlPort);
+        // A restarted app takes its control port back at once.
+        _control.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         _control.Start();
         _output = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
         _ = Task.Run(DiscoveryLoopAsync);
