@@ -25,6 +25,7 @@ stop() {
 apps=
 stop
 trap stop EXIT
+trap 'exit 1' INT TERM
 ip netns add audiolink-pc
 ip netns add audiolink-phone
 ip link add audiolink0 netns audiolink-pc type veth peer name audiolink1 netns audiolink-phone
@@ -48,9 +49,6 @@ apps="$apps $!"
 echo "Stand-in apps at 10.77.0.2, host name celular (TCP 48231 and 48241): logs $run/phone-a.log, $run/phone-b.log;"
 echo "received audio $run/phone-a.pcm, $run/phone-b.pcm; inputs in $inputs."
 
-program="env AUDIOLINK_INPUTS=$inputs mono src/bin/Debug/net48/AudioLink.exe"
-if [ -n "$DISPLAY" ]; then
-  ip netns exec audiolink-pc $program
-else
-  ip netns exec audiolink-pc xvfb-run -a -s "-screen 0 1280x800x24" $program
-fi
+set -- mono src/bin/Debug/net48/AudioLink.exe
+[ -n "$DISPLAY" ] || set -- xvfb-run -a -s "-screen 0 1280x800x24" "$@"
+ip netns exec audiolink-pc env AUDIOLINK_INPUTS="$inputs" "$@"
