@@ -98,7 +98,8 @@ public sealed class LinkTests
             using var client = await listener.AcceptTcpClientAsync();
             var stream = client.GetStream();
             await new StreamReader(stream).ReadLineAsync();
-            if (answer is not null) await stream.WriteAsync(Encoding.UTF8.GetBytes(answer + "\n"), 0, Encoding.UTF8.GetByteCount(answer) + 1);
+            var bytes = Encoding.UTF8.GetBytes(answer + "\n");
+            if (answer is not null) await stream.WriteAsync(bytes, 0, bytes.Length);
             await Task.Delay(15000);
             listener.Stop();
         });
