@@ -217,7 +217,11 @@ internal sealed class AudioStreamer : IDisposable
         {
             while (!target.Cancellation.IsCancellationRequested)
             {
-                var result = await target.Udp.ReceiveAsync(target.Cancellation.Token);
+                UdpReceiveResult result;
+                // A send that found the receiver's port closed makes Windows fail the next receive
+                // with a reset; the socket stays usable, so the loop goes on.
+                try { result = await target.Udp.ReceiveAsync(target.Cancellation.Token); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 // The receive time is taken immediately, before parsing, to keep the sync estimate
                 // tight.
                 var tm2 = NowNs();

@@ -567,6 +567,12 @@ public sealed class MainForm : Form
                 enforceExpectedDeviceId ? state.Device.DeviceId : null,
                 state.Device.AppName);
 
+            // DisconnectAllAsync clears Connecting, so an attempt it overtook is dropped here.
+            if (!state.Connecting)
+            {
+                link.Dispose();
+                return;
+            }
             state.Connecting = false;
             // Back-off before the next automatic try: 2.5 s when busy, 1.2 s for other refusals,
             // 1.5 s after an exception, 1.0 s after a lost link. A busy result also sets
@@ -937,13 +943,14 @@ public sealed class MainForm : Form
     private static string Shorten(string value, int max) => value.Length <= max ? value : value.Substring(0, Math.Max(1, max - 1)) + "…";
 
     /// <summary>
-    /// Marshals to the UI thread without blocking. Calls after disposal are skipped, and a
-    /// BeginInvoke that fails while the handle is going away is ignored.
+    /// Marshals to the UI thread without blocking. Calls after disposal are skipped, and so are
+    /// calls while there is no window handle (InvokeRequired is then false on any thread), because
+    /// their BeginInvoke fails and is ignored.
     /// </summary>
     private void SafeUi(Action action)
     {
         if (IsDisposed || Disposing) return;
-        if (InvokeRequired)
+        if (InvokeRequired || !IsHandleCreated)
         {
             try { BeginInvoke(action); } catch { }
             return;
