@@ -7,7 +7,7 @@ internal sealed class AppSettings
     public string ClientId { get; set; } = Guid.NewGuid().ToString("N");
     public string ClientName { get; set; } = Environment.MachineName;
     public string ComputerIdentity { get; set; } = string.Empty;
-    public int SavedControlPort { get; set; } = 48231;
+    public int SavedControlPort { get; set; } = LinkProtocol.ControlPort;
     public string? SavedDeviceId { get; set; }
     public string? SavedDeviceName { get; set; }
     public string? SavedAddress { get; set; }
@@ -56,7 +56,7 @@ internal sealed class AppSettings
         }
         if (string.IsNullOrWhiteSpace(settings.ClientName)) settings.ClientName = Environment.MachineName;
         // Out-of-range ports reset to the default 48231.
-        if (settings.SavedControlPort is <= 0 or > 65535) settings.SavedControlPort = 48231;
+        if (settings.SavedControlPort is <= 0 or > 65535) settings.SavedControlPort = LinkProtocol.ControlPort;
         // Always written back, so regenerated ids and identity persist.
         settings.Save();
         return settings;

@@ -165,12 +165,12 @@ internal sealed class AudioStreamer : IDisposable
             Buffer.BlockCopy(e.Buffer, 0, _pending, _pendingCount, e.BytesRecorded);
             _pendingCount += e.BytesRecorded;
             // 960 bytes = 240 frames = 5 ms at 48 kHz.
-            while (_pendingCount >= 960)
+            while (_pendingCount >= LinkProtocol.PcmPayloadBytes)
             {
                 foreach (var target in SnapshotTargets())
                 {
                     var sequence = Interlocked.Increment(ref target.Sequence) - 1;
-                    var packet = LinkProtocol.BuildAudio(target.Session.Token, sequence, _pendingFirstSampleNs, _pending.AsSpan(0, 960));
+                    var packet = LinkProtocol.BuildAudio(target.Session.Token, sequence, _pendingFirstSampleNs, _pending.AsSpan(0, LinkProtocol.PcmPayloadBytes));
                     // With Wait mode, TryWrite returns false when 256 packets are queued; that
                     // packet is dropped for this session only.
                     if (!target.Queue.Writer.TryWrite(packet))
@@ -180,9 +180,9 @@ internal sealed class AudioStreamer : IDisposable
                     }
                 }
                 // Advances by exactly 5,000,000 ns per packet.
-                _pendingFirstSampleNs += FramesToNs(960 / BytesPerFrame);
-                _pendingCount -= 960;
-                if (_pendingCount > 0) Buffer.BlockCopy(_pending, 960, _pending, 0, _pendingCount);
+                _pendingFirstSampleNs += FramesToNs(LinkProtocol.PcmPayloadBytes / BytesPerFrame);
+                _pendingCount -= LinkProtocol.PcmPayloadBytes;
+                if (_pendingCount > 0) Buffer.BlockCopy(_pending, LinkProtocol.PcmPayloadBytes, _pending, 0, _pendingCount);
             }
         }
         // The level uses the whole callback buffer and is computed outside the lock.

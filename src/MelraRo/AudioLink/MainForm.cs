@@ -716,7 +716,7 @@ public sealed class MainForm : Form
             "Vireo App",
             target.Address,
             target.ControlPort,
-            48232,
+            LinkProtocol.AudioPort,
             DateTime.UtcNow);
         var state = UpsertDevice(device);
         _footerStatus.Text = $"Conectando manualmente a {target.Address}:{target.ControlPort}…";
@@ -1047,7 +1047,7 @@ public sealed class MainForm : Form
             var portLabel = NewLabel("Porta TCP", 9f, StudioPalette.Muted);
             portLabel.SetBounds(20, 92, 90, 24);
             _port.SetBounds(112, 90, 110, 30);
-            _port.Minimum = 1; _port.Maximum = 65535; _port.Value = 48231;
+            _port.Minimum = 1; _port.Maximum = 65535; _port.Value = LinkProtocol.ControlPort;
             _port.BackColor = StudioPalette.Surface2;
             _port.ForeColor = StudioPalette.Text;
             // DialogResult.None keeps the dialog open while the address is resolved and after a
@@ -1117,7 +1117,7 @@ public sealed class MainForm : Form
         private static bool TryParsePairLink(string value, out IPAddress address, out int port)
         {
             address = IPAddress.None;
-            port = 48231;
+            port = LinkProtocol.ControlPort;
             if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || !string.Equals(uri.Scheme, "sola", StringComparison.OrdinalIgnoreCase))
                 return false;
             var values = uri.Query.TrimStart('?')
