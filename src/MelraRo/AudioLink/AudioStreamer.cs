@@ -224,15 +224,15 @@ internal sealed class AudioStreamer : IDisposable
                 catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 // The receive time is taken immediately, before parsing, to keep the sync estimate
                 // tight.
-                var tm2 = NowNs();
+                var pcReceiveNs = NowNs();
                 // Replies only to a request with this session's token from the exact audio
                 // endpoint.
-                if (LinkProtocol.TryParseSyncRequest(result.Buffer, target.Session.Token, out var t0) &&
+                if (LinkProtocol.TryParseSyncRequest(result.Buffer, target.Session.Token, out var clientSendNs) &&
                     Equals(result.RemoteEndPoint.Address, target.Endpoint.Address) &&
                     result.RemoteEndPoint.Port == target.Endpoint.Port)
                 {
-                    var t3 = NowNs();
-                    var response = LinkProtocol.BuildSyncResponse(target.Session.Token, t0, tm2, t3);
+                    var pcSendNs = NowNs();
+                    var response = LinkProtocol.BuildSyncResponse(target.Session.Token, clientSendNs, pcReceiveNs, pcSendNs);
                     await target.Udp.SendAsync(response, response.Length, result.RemoteEndPoint);
                     SyncRequestsChanged?.Invoke(Interlocked.Increment(ref _syncRequests));
                 }

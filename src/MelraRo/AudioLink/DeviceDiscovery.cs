@@ -150,8 +150,8 @@ internal sealed class DeviceDiscovery(string clientId) : IDisposable
         {
             while (!token.IsCancellationRequested)
             {
-                var request = await udp.ReceiveAsync(token);
-                if (!LinkProtocol.TryParseDiscoveryResponse(request.Buffer, request.RemoteEndPoint.Address,
+                var reply = await udp.ReceiveAsync(token);
+                if (!LinkProtocol.TryParseDiscoveryResponse(reply.Buffer, reply.RemoteEndPoint.Address,
                         out var nonce, out var device) ||
                     device is null || string.IsNullOrWhiteSpace(nonce)) continue;
 

@@ -90,18 +90,18 @@ public sealed class MainForm : Form
 
     private void FitWindowToDisplay()
     {
-        var wa = Screen.FromControl(this).WorkingArea;
+        var workArea = Screen.FromControl(this).WorkingArea;
         // Work areas under 1050×720 get a maximized window. Otherwise the size is capped at
         // 1020×690, or at the work area less 40 px in each direction.
-        if (wa.Height < 720 || wa.Width < 1050)
+        if (workArea.Height < 720 || workArea.Width < 1050)
         {
             WindowState = FormWindowState.Maximized;
             return;
         }
         if (WindowState == FormWindowState.Normal)
         {
-            Width = Math.Min(1020, wa.Width - 40);
-            Height = Math.Min(690, wa.Height - 40);
+            Width = Math.Min(1020, workArea.Width - 40);
+            Height = Math.Min(690, workArea.Height - 40);
             CenterToScreen();
         }
         PositionToast();
