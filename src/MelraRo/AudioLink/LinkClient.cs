@@ -98,8 +98,10 @@ internal sealed class ControlLink : IDisposable
         {
             Send(new { kind = "bye" });
             // Closing with the app's answer unread would reset the link and could lose the bye,
-            // so the app gets a moment to close its side first.
-            try { _tcp?.Client.Shutdown(SocketShutdown.Send); } catch (SocketException) { }
+            // so the app gets a moment to close its side first. Its answer may already have
+            // closed the socket.
+            try { _tcp?.Client.Shutdown(SocketShutdown.Send); }
+            catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { }
             await Task.WhenAny(_receiveTask, Task.Delay(1000));
         }
         Lose("Desconectado por este PC.");
